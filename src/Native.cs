@@ -6,6 +6,9 @@ namespace SollaTro
 {
     internal static class Native
     {
+        public const uint MOD_ALT = 0x0001, MOD_SHIFT = 0x0004, MOD_NOREPEAT = 0x4000;
+        public const int WM_CLIPBOARDUPDATE = 0x031D, WM_HOTKEY = 0x0312;
+
         [DllImport("user32.dll")] public static extern bool AddClipboardFormatListener(IntPtr h);
         [DllImport("user32.dll")] public static extern bool RemoveClipboardFormatListener(IntPtr h);
         [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr h, int id, uint mod, uint key);

@@ -150,6 +150,9 @@ namespace SollaTro
                 { Paste(e.KeyCode - Keys.D1, ""); e.Handled = e.SuppressKeyPress = true; }
         }
 
+        // Tab はフォームが先に取るので OnKey へ渡す
+        protected override bool ProcessTabKey(bool forward) { OnKey(this, new KeyEventArgs(Keys.Tab)); return true; }
+
         private ContextMenuStrip Menu(int i)
         {
             var m = new ContextMenuStrip();

@@ -134,7 +134,7 @@ namespace SollaTro {
 
     // 選んだ文をクリップボードへ入れて、もとの窓で Ctrl+V して戻す
     public void PasteTo(string text, Action after = null) {
-      try { selfCopy = false; Clipboard.SetText(text); }
+      try { selfCopy = true; Clipboard.SetText(text); }
       catch (ExternalException) { tray.ShowBalloonTip(3000, "ネコクリップ", "ERR クリップボードが使えませんでした。もう一度お試しください", ToolTipIcon.Error); return; }
       if (target != IntPtr.Zero) Native.SetForegroundWindow(target);
       var t = new System.Windows.Forms.Timer { Interval = 80 };
@@ -170,7 +170,7 @@ namespace SollaTro {
           t.Tick += (s, e) => { t.Stop(); app.picker.Open(false); };
           t.Start();
         }
-        Application.Run(app);
+        app.Show(); Application.Run();   // Mono は見えない主フォームではタイマーが動かない
       }
     }
   }
