@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,7 +13,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SollaTro.Tests {
-  // Main を UI のスレッドで動かし、X のキー（xdotool）、クリップボード（xsel）、メニューの PerformClick で操作する
+  // App を UI のスレッドで動かし、X のキー（xdotool）、クリップボード（xsel）、メニューの PerformClick で操作する
   sealed class Running : IDisposable {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "sollatro-tests", "SollaTro");
     public static string DataPath { get { return Path.Combine(Dir, "clips.txt"); } }
@@ -60,10 +59,7 @@ namespace SollaTro.Tests {
       for (int i = 0; i < 60; i++) { v = Do(f); if (ok(v)) return v; Thread.Sleep(100); }
       return v;
     }
-    public ToolStripItem TrayItem(string start) {
-      return Get<NotifyIcon>(App, "tray").ContextMenuStrip.Items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(start));
-    }
-    public void Tray(string start) { Do(() => TrayItem(start).PerformClick()); }
+    public void Tray(string start) { Do(() => Get<NotifyIcon>(App, "tray").ContextMenuStrip.Items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(start)).PerformClick()); }
     // 右クリックのメニュー（Picker.Menu）の項目を押す。定型文の窓は閉じるまで戻らないので BeginInvoke で
     public void Menu(int row, params string[] path) {
       App.BeginInvoke((Action)(() => {
@@ -126,7 +122,7 @@ namespace SollaTro.Tests {
     public void CopyByAnotherClientGoesOnTopAndIsSavedSoon() {
       using (var r = new Running()) {
         Running.Copy("first");
-        Assert.Equal("first", r.Until(() => r.App.Store.History.FirstOrDefault()?.Text, t => t == "first"));
+        Assert.Equal(new[] { "first" }, r.Until(() => r.History, h => h.Length == 1));
         Running.Copy("second");
         Assert.Equal(new[] { "second", "first" }, r.Until(() => r.History, h => h.Length == 2));
         Assert.True(r.Until(() => File.Exists(Running.DataPath), ok => ok));
