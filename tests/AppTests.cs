@@ -37,8 +37,9 @@ namespace SollaTro.Tests {
       ended.Reset(); running = true;
       if (demo) {
         starts.Add(() => typeof(App).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--demo" } }));
-        for (int i = 0; i < 50 && Picker == null; i++) { Thread.Sleep(100); Picker = Application.OpenForms.OfType<Picker>().FirstOrDefault(p => p.Visible); }
-        Assert.NotNull(Picker);
+        Picker shown = null;
+        Poll(() => (shown = Application.OpenForms.OfType<Picker>().FirstOrDefault(p => p.Visible)) != null);
+        Assert.NotNull(Picker = shown);
         App = Get<App>(Picker, "app");
       } else {
         var made = new TaskCompletionSource<App>();
@@ -56,8 +57,12 @@ namespace SollaTro.Tests {
     public void Do(Action a) { App.Invoke(a); }
     public T Until<T>(Func<T> f, Func<T, bool> ok) {
       T v = default(T);
-      for (int i = 0; i < 60; i++) { v = Do(f); if (ok(v)) return v; Thread.Sleep(100); }
+      Poll(() => ok(v = Do(f)));
       return v;
+    }
+    // done になるまで（長くて 6 秒）待つ
+    public static void Poll(Func<bool> done) {
+      for (int i = 0; i < 60 && !done(); i++) Thread.Sleep(100);
     }
     public void Tray(string start) { Do(() => Get<NotifyIcon>(App, "tray").ContextMenuStrip.Items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(start)).PerformClick()); }
     // 右クリックのメニュー（Picker.Menu）の項目を押す。定型文の窓は閉じるまで戻らないので BeginInvoke で
@@ -72,7 +77,7 @@ namespace SollaTro.Tests {
     // 定型文の窓（Edit.Ask）で名前を打ってボタンを押す
     public void Dialog(string name, string button) {
       Form f = null;
-      for (int i = 0; i < 50 && f == null; i++) { Thread.Sleep(100); f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text.StartsWith("定型文を")); }
+      Running.Poll(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text.StartsWith("定型文を"))) != null);
       Do(() => { f.Controls.OfType<TextBox>().First().Text = name; f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick(); });
     }
     // 履歴に入れる（並びは引数の順）
@@ -107,11 +112,11 @@ namespace SollaTro.Tests {
       p = Process.Start(new ProcessStartInfo("wish", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "target.tcl")) { UseShellExecute = false, RedirectStandardOutput = true });
       p.OutputDataReceived += (s, e) => { if (e.Data != null) text = e.Data; };
       p.BeginOutputReadLine();
-      for (int i = 0; i < 50 && text != "ready"; i++) Thread.Sleep(100);
+      Running.Poll(() => text == "ready");
       text = "";
     }
     public string Pasted() {
-      for (int i = 0; i < 50 && text == ""; i++) Thread.Sleep(100);
+      Running.Poll(() => text != "");
       return text;
     }
     public void Dispose() { p.Kill(); p.Dispose(); }
