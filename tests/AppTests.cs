@@ -25,8 +25,9 @@ namespace SollaTro.Tests {
     bool running;
 
     // Mono は名前つき Mutex を放さないので、Main（--demo）は一回だけ。ほかは Main と同じつなぎ方で App を動かす
-    public Running(bool demo = false) {
+    public Running(bool demo = false, byte[] data = null) {
       if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+      if (data != null) { Directory.CreateDirectory(Dir); File.WriteAllBytes(DataPath, data); }
       Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(Dir));   // 利用者のデータには触れない
       Sh("xdotool", "mousemove 200 150");
       if (ui == null) {   // Mono は WM_QUIT を最初の UI スレッドへ送るので、いつも同じスレッドで
@@ -132,6 +133,15 @@ namespace SollaTro.Tests {
         Assert.Equal(new[] { "second", "first" }, r.Until(() => r.History, h => h.Length == 2));
         Assert.True(r.Until(() => File.Exists(Running.DataPath), ok => ok));
         Assert.Equal("second", Store.Load(Running.DataPath).History[0].Text);
+      }
+      // 読めないデータ（解けない暗号）は空の履歴で上書きしない
+      var damaged = File.ReadAllBytes(Running.DataPath);
+      damaged[damaged.Length / 2] ^= 1;
+      using (var r = new Running(data: damaged)) {
+        Running.Copy("third");
+        Assert.Equal(new[] { "third" }, r.Until(() => r.History, h => h.Length == 1));
+        Thread.Sleep(2500);
+        Assert.Equal(damaged, File.ReadAllBytes(Running.DataPath));
       }
     }
 

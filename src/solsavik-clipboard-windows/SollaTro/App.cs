@@ -23,6 +23,7 @@ namespace SollaTro {
     bool paused = false;
     bool noSave = false;
     bool selfCopy = false;      // 貼り付けのため自分で書いたとき
+    Exception unread;           // 読めなかったデータファイル（空で上書きしない）
 
     public App() {
       ShowInTaskbar = false;
@@ -32,7 +33,7 @@ namespace SollaTro {
       fmtIgnore1 = Native.RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing");
       fmtIgnore2 = Native.RegisterClipboardFormat("Clipboard Viewer Ignore");
       fmtHistory = Native.RegisterClipboardFormat("CanIncludeInClipboardHistory");
-      try { Store = Store.Load(DataPath); } catch (Exception) { Store = new Store(); }
+      try { Store = Store.Load(DataPath); } catch (Exception e) { Store = new Store(); unread = e; }
       noSave = File.Exists(Path.Combine(Dir, "nosave"));
       saveSoon.Tick += (s, e) => { saveSoon.Stop(); SaveNow(); };
       try { tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { tray.Icon = SystemIcons.Application; }
@@ -116,6 +117,7 @@ namespace SollaTro {
 
     void SaveNow() {
       try {
+        if (unread != null) throw unread;
         if (noSave) {
           var copy = new Store();
           copy.Snippets = Store.Snippets;

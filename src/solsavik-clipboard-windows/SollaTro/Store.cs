@@ -108,7 +108,7 @@ namespace SollaTro {
       var raw = File.ReadAllBytes(path);
       string data;
       try { data = Encoding.UTF8.GetString(ProtectedData.Unprotect(raw, Salt, DataProtectionScope.CurrentUser)); }
-      catch (CryptographicException) { data = Encoding.UTF8.GetString(raw); }   // 暗号なしのファイルはそのまま読む
+      catch (CryptographicException) { data = new UTF8Encoding(false, true).GetString(raw); }   // 暗号なしのファイルはそのまま読む（解けない暗号は例外）
       foreach (var line in data.Replace("\r\n", "\n").Split('\n')) {
         var f = line.Split('\t');
         if (f.Length < 5) continue;
