@@ -70,7 +70,7 @@ namespace SollaTro
                 if (e.Button == MouseButtons.Right)
                 {
                     int i = list.IndexFromPoint(e.Location);
-                    if (i >= 0 && i < shown.Count) { list.SelectedIndex = i; Menu(i).Show(list, e.Location); }
+                    if (i >= 0 && i < shown.Count) { list.SelectedIndex = i; RowMenu(i).Show(list, e.Location); }
                 }
             };
 
@@ -153,7 +153,7 @@ namespace SollaTro
         // Tab はフォームが先に取るので OnKey へ渡す
         protected override bool ProcessTabKey(bool forward) { OnKey(this, new KeyEventArgs(Keys.Tab)); return true; }
 
-        private ContextMenuStrip Menu(int i)
+        private ContextMenuStrip RowMenu(int i)
         {
             var m = new ContextMenuStrip();
             m.Items.Add("貼る", null, delegate { Paste(i, ""); });

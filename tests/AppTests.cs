@@ -66,11 +66,11 @@ namespace SollaTro.Tests {
       for (int i = 0; i < 60 && !done(); i++) Thread.Sleep(100);
     }
     public void Tray(string start) { Do(() => Get<NotifyIcon>(App, "tray").ContextMenuStrip.Items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(start)).PerformClick()); }
-    // 右クリックのメニュー（Picker.Menu）の項目を押す。定型文の窓は閉じるまで戻らないので BeginInvoke で
+    // 右クリックのメニュー（Picker.RowMenu）の項目を押す。定型文の窓は閉じるまで戻らないので BeginInvoke で
     public void Menu(int row, params string[] path) {
       App.BeginInvoke((Action)(() => {
         ToolStripItem item = null;
-        var items = ((ContextMenuStrip)typeof(Picker).GetMethod("Menu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Picker, new object[] { row })).Items;
+        var items = ((ContextMenuStrip)typeof(Picker).GetMethod("RowMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Picker, new object[] { row })).Items;
         foreach (var name in path) { item = items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(name)); items = (item as ToolStripMenuItem)?.DropDownItems; }
         item.PerformClick();
       }));
