@@ -15,8 +15,8 @@ namespace SollaTro {
     public Store Store;
     readonly NotifyIcon tray = new NotifyIcon();
     readonly System.Windows.Forms.Timer saveSoon = new System.Windows.Forms.Timer { Interval = 1500 };
-    readonly uint fmtIgnore1;   // クリップボード履歴《に含めるな》という印
-    readonly uint fmtIgnore2;
+    readonly uint fmtExclude;   // クリップボード履歴《に含めるな》という印
+    readonly uint fmtViewerIgnore;
     readonly uint fmtHistory;   // 印（0 なら入れてはいけない）
     Picker picker;
     IntPtr target;              // Alt+V を押した時点のアクティブな窓
@@ -30,8 +30,8 @@ namespace SollaTro {
       WindowState = FormWindowState.Minimized;
       FormBorderStyle = FormBorderStyle.FixedToolWindow;
       Opacity = 0;
-      fmtIgnore1 = Native.RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing");
-      fmtIgnore2 = Native.RegisterClipboardFormat("Clipboard Viewer Ignore");
+      fmtExclude = Native.RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing");
+      fmtViewerIgnore = Native.RegisterClipboardFormat("Clipboard Viewer Ignore");
       fmtHistory = Native.RegisterClipboardFormat("CanIncludeInClipboardHistory");
       try { Store = Store.Load(DataPath); } catch (Exception e) { Store = new Store(); unread = e; }
       noSave = File.Exists(Path.Combine(Dir, "nosave"));
@@ -101,7 +101,7 @@ namespace SollaTro {
       if (paused) return;
       if (selfCopy) { selfCopy = false; return; }
       try {
-        if (Native.IsClipboardFormatAvailable(fmtIgnore1) || Native.IsClipboardFormatAvailable(fmtIgnore2)) return;
+        if (Native.IsClipboardFormatAvailable(fmtExclude) || Native.IsClipboardFormatAvailable(fmtViewerIgnore)) return;
         if (Native.IsClipboardFormatAvailable(fmtHistory) && Clipboard.GetData("CanIncludeInClipboardHistory") is MemoryStream v
             && v.Length >= 4 && BitConverter.ToInt32(v.ToArray(), 0) == 0) return;
         string owner = Native.OwnerProcess();
