@@ -167,7 +167,6 @@ namespace SollaTro {
             app.Store.Add(text, DateTime.Now);
           app.Store.History[1].Pinned = true;
           app.Store.Snippets.Add(new Item { Title = "署名", Text = "--\r\nネコツールズ\r\nhttps://makersite.example/", At = DateTime.Now });
-          app.Shown += delegate { };
           var t = new System.Windows.Forms.Timer { Interval = 500 };
           t.Tick += (s, e) => { t.Stop(); app.picker.Open(false); };
           t.Start();
