@@ -18,7 +18,7 @@ namespace SollaTro
 
         static readonly Color Amber = Color.FromArgb(245, 158, 11);
         static readonly Color Ink = Color.FromArgb(18, 18, 18);
-        static readonly Color Paper = Color.FromArgb(255, 251, 240);
+        internal static readonly Color Paper = Color.FromArgb(255, 251, 240);
 
         public Picker(App a)
         {
@@ -199,7 +199,7 @@ namespace SollaTro
                 Text = edit == null ? "定型文を作る" : "定型文を直す", FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen,
                 ClientSize = new Size(420, 300), Font = new Font("Yu Gothic UI", 10), TopMost = true,
-                BackColor = Color.FromArgb(255, 251, 240),
+                BackColor = Picker.Paper,
             })
             {
                 var n = new TextBox { Text = edit != null ? edit.Title : "" }; n.SetBounds(70, 12, 336, 26);
