@@ -75,11 +75,12 @@ namespace SollaTro.Tests {
         item.PerformClick();
       }));
     }
-    // 定型文の窓（Edit.Ask）で名前を打ってボタンを押す
+    // 定型文の窓（Edit.Ask）で名前を打ってボタンを押し、窓が閉じるのを待つ
     public void Dialog(string name, string button) {
       Form f = null;
       Running.Poll(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text.StartsWith("定型文を"))) != null);
       Do(() => { f.Controls.OfType<TextBox>().First().Text = name; f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick(); });
+      Running.Poll(() => f.IsDisposed);   // ShowDialog が戻るまで。その前の終了（WM_QUIT）は Mono ではモーダルのループが受けてしまう
     }
     // 履歴に入れる（並びは引数の順）
     public void Seed(params string[] texts) { Do(() => { foreach (var t in texts.Reverse()) App.Store.Add(t, DateTime.Now); }); }
